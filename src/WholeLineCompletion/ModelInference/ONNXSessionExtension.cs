@@ -1,0 +1,25 @@
+namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
+{
+    using Microsoft.ML.OnnxRuntime;
+    using System.Collections.Generic;
+
+    public static class ONNXSessionExtension
+    {
+        /// <summary>
+        /// The exception is written to the console and then rethrown, so callers still see the
+        /// original failure with its stack.
+        /// </summary>
+        public static IReadOnlyCollection<NamedOnnxValue> Run(this InferenceSession session, ONNXInputContainer container)
+        {
+            try
+            {
+                return session.Run(container.InputContainer);
+            }
+            catch (System.Exception e)
+            {
+                System.Console.WriteLine(e.ToString());
+                throw;
+            }
+        }
+    }
+}
