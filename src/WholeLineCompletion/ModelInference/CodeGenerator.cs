@@ -260,10 +260,12 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
         /// <param name="config"></param>
         /// <param name="length_penalty"></param>
         /// <param name="cancellationToken"></param>
+        /// <param name="onnxLatency">Milliseconds spent in the ONNX runs</param>
+        /// <param name="postprocessingLatency">Milliseconds spent building the response</param>
         /// <returns></returns>
-        public WholeLineResponse BeamAutoregressiveGeneration(Stopwatch timer, Counters counters, long[][] tokenIds, long[][] positionIds, float[][] attentionMasks, Tensor<float>[] pastLayers, long[] beamSelectIdx, float[] logProbs, bool[] unfinishedSents, List<float> pastLogProbs, CodeGenerationConfig config, double length_penalty, CancellationToken cancellationToken)
+        public WholeLineResponse BeamAutoregressiveGeneration(Stopwatch timer, Counters counters, long[][] tokenIds, long[][] positionIds, float[][] attentionMasks, Tensor<float>[] pastLayers, long[] beamSelectIdx, float[] logProbs, bool[] unfinishedSents, List<float> pastLogProbs, CodeGenerationConfig config, double length_penalty, CancellationToken cancellationToken, out double onnxLatency, out double postprocessingLatency)
         {
-            double postprocessingLatency = 0, onnxLatency = 0;
+            postprocessingLatency = 0; onnxLatency = 0;
             double startTime = timer.Elapsed.TotalMilliseconds, preprocessingLatency = timer.Elapsed.TotalMilliseconds - startTime;
             // The context length is taken from the last position id plus one, and an empty row
             // counts as 0.
@@ -462,9 +464,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
             var (tokenIds, positionIds, attentionMasks, pastLayers, beamSelectIdx, logProbs, unfinishedSents, pastLogProbs) = Preprocess(request, config);
             cancellationToken.ThrowIfCancellationRequested();
             var preprocessingLatency = timer.Elapsed.TotalMilliseconds - s;
-            var postprocessingLatency = 0.0;
-            var onnxLatency = 0.0;
-            var sentenceResults = BeamAutoregressiveGeneration(timer, counters, tokenIds, positionIds, attentionMasks, pastLayers, beamSelectIdx, logProbs, unfinishedSents, Enumerable.ToList(pastLogProbs), config, DecodingLengthPenalty, cancellationToken);
+            var sentenceResults = BeamAutoregressiveGeneration(timer, counters, tokenIds, positionIds, attentionMasks, pastLayers, beamSelectIdx, logProbs, unfinishedSents, Enumerable.ToList(pastLogProbs), config, DecodingLengthPenalty, cancellationToken, out var onnxLatency, out var postprocessingLatency);
 
             if (CheckBoolDebugConfig(request.DebugConfig, LatencyLogDebugInput))
             {
