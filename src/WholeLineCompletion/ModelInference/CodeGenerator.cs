@@ -415,7 +415,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
 
             postprocessingLatency += timer.Elapsed.TotalMilliseconds - startTime;
 
-            counters.SetLatencyCounterWithMultiplyByThousand(defaultCounters.preprocessLatencyCounter, preprocessingLatency);
+            counters.SetLatencyCounterWithMultiplyByThousand(counters.preprocessLatencyCounter, preprocessingLatency);
 
             counters.SetLatencyCounterWithMultiplyByThousand(counters.onnxLatencyCounter, onnxLatency);
 

@@ -15,13 +15,12 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
             Value = 0;
         }
 
-        /// <summary>
-        /// Not atomic: two threads incrementing at once can lose a step, since the read and the
-        /// write are separate.
-        /// </summary>
         public void Increment(long step = 1)
         {
-            Set(Value + step);
+            lock (this)
+            {
+                Set(Value + step);
+            }
         }
 
         public void Set(long value)
