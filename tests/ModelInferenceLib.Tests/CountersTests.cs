@@ -40,6 +40,30 @@ namespace ModelInferenceLib.Tests
         }
 
         [Fact]
+        public void ConcurrentFirstUsesCreateOneCounterSet()
+        {
+            var systemContext = new LocalSystemContext();
+            var generator = StandInArchive.Initialize(systemContext);
+            var barrier = new Barrier(4);
+
+            // Four threads meet at each new set of dimensions and ask for it at once.
+            Task.WaitAll(Enumerable.Range(0, 4).Select(_ => Task.Factory.StartNew(() =>
+            {
+                for (int user = 0; user < 50; user++)
+                {
+                    var request = StandInArchive.Request("x");
+                    request.CounterDimensions = new Dictionary<string, string> { { "User", user.ToString() } };
+                    barrier.SignalAndWait();
+                    generator.Execute(request, StandInArchive.Config(), CancellationToken.None);
+                }
+            }, TaskCreationOptions.LongRunning)).ToArray());
+
+            var calls = systemContext.Counters.Where(c => c.Dimensions.Count > 0 && c.CounterName == CounterNames.total_instancecalls_persecond_name).ToList();
+            Assert.Equal(50, calls.Count);
+            Assert.All(calls, c => Assert.Equal(4, c.Value));
+        }
+
+        [Fact]
         public void ParallelIncrementsLoseNoStep()
         {
             var counter = new LocalCounterFactory(new List<Counter>()).GetOrCreateCounter("Calls", CounterFlag.Rate);

@@ -632,15 +632,18 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
 
             var key = string.Join(",", orderedDimensions.Select(x => $"{x.Key}={x.Value}").ToArray());
 
-            if (!customizedCounters.TryGetValue(key, out var cachedCounter))
+            // Locked so that concurrent first uses create one set, and the factory's list is
+            // never added to by two threads at once.
+            lock (customizedCounters)
             {
-                cachedCounter = Counters.CreateCustomizedCounters(orderedDimensions, defaultCounters);
-                // Under concurrent first use, two callers may each create counters. TryAdd keeps
-                // one, and later calls always get the stored set.
-                customizedCounters.TryAdd(key, cachedCounter);
-            }
+                if (!customizedCounters.TryGetValue(key, out var cachedCounter))
+                {
+                    cachedCounter = Counters.CreateCustomizedCounters(orderedDimensions, defaultCounters);
+                    customizedCounters.TryAdd(key, cachedCounter);
+                }
 
-            return cachedCounter;
+                return cachedCounter;
+            }
         }
 
         private bool CheckBoolDebugConfig(Dictionary<string, string> debugConfig, string key)
