@@ -12,11 +12,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
     public class CsharpContextNormalizer
     {
         private static readonly string assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        /// <summary>
-        /// The field is static, so building another normalizer swaps the rewriter for every
-        /// instance.
-        /// </summary>
-        private static StringNormalizationSyntaxRewriter stringNormalizationSyntaxRewriter;
+        private readonly StringNormalizationSyntaxRewriter stringNormalizationSyntaxRewriter;
         private const string EOL = "\n";
 
         public CsharpContextNormalizer(string topLiteralsFile)
