@@ -8,7 +8,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference.
     {
         public static void ExtractZipWithOverwrite(this ZipArchive archive, string outputPath)
         {
-            var resolvedDestinationPath = Path.GetFullPath(outputPath);
+            var resolvedDestinationPath = Path.GetFullPath(outputPath + Path.DirectorySeparatorChar);
             foreach (var entry in archive.Entries)
             {
                 // Every entry is checked first, so an entry resolving outside the output folder
