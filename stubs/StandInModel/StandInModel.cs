@@ -115,7 +115,7 @@ namespace StandInModel
             var graph = new GraphProto { Name = "stand_in_bigram" };
             void Input(string name, TensorProto.Types.DataType type, params string[] dims) => graph.Input.Add(Value(name, type, dims));
             void Output(string name, TensorProto.Types.DataType type) => graph.Output.Add(Value(name, type));
-            void Node(string op, string output, string[] inputs, long? axis = null)
+            NodeProto Node(string op, string output, string[] inputs, long? axis = null)
             {
                 var node = new NodeProto { OpType = op, Name = output };
                 node.Input.AddRange(inputs);
@@ -125,6 +125,7 @@ namespace StandInModel
                     node.Attribute.Add(new AttributeProto { Name = "axis", Type = AttributeProto.Types.AttributeType.Int, I = axis.Value });
                 }
                 graph.Node.Add(node);
+                return node;
             }
             string Int64s(string name, long[] dims, params long[] values)
             {
@@ -186,11 +187,7 @@ namespace StandInModel
             Node("Unsqueeze", "cumulative_bk1", new[] { "input_log_probs", "axis_2" });
             Node("Add", "candidate_scores", new[] { "step_log_probs", "cumulative_bk1" });
             Node("Reshape", "candidate_scores_flat", new[] { "candidate_scores", "keep_rows" });
-            var topK = new NodeProto { OpType = "TopK", Name = "top_k" };
-            topK.Input.AddRange(new[] { "candidate_scores_flat", "beam_size" });
-            topK.Output.AddRange(new[] { "output_log_probs", "top_k_indices" });
-            topK.Attribute.Add(new AttributeProto { Name = "axis", Type = AttributeProto.Types.AttributeType.Int, I = 1 });
-            graph.Node.Add(topK);
+            Node("TopK", "output_log_probs", new[] { "candidate_scores_flat", "beam_size" }, 1).Output.Add("top_k_indices");
 
             // The token is the candidate mod V; the source row is candidate div V plus the item's first row.
             Node("Mod", "output_ids_bk", new[] { "top_k_indices", "vocab_size" });
