@@ -175,11 +175,14 @@ namespace StandInModel
             Int64s("axis_2", new long[] { 1 }, 2);
             Int64s("flat", new long[] { 1 }, -1);
             Int64s("keep_rows", new long[] { 2 }, 0, -1);
+            Int64s("pad_one_left", new long[] { 4 }, 0, 1, 0, 0);
 
             // Scores of every candidate, [b, k * V].
             Node("Shape", "shape_bk", new[] { "input_log_probs" });
             Node("Concat", "shape_bkv", new[] { "shape_bk", "vocab_size_1d" }, 0);
-            Node("Gather", "last_ids", new[] { "input_ids", "last" }, 1);
+            // An empty context reads as the start of a line: each row gets a leading end-of-line token.
+            Node("Pad", "padded_ids", new[] { "input_ids", "pad_one_left", "end_of_line" });
+            Node("Gather", "last_ids", new[] { "padded_ids", "last" }, 1);
             Node("Gather", "next_log_probs", new[] { "bigram", "last_ids" }, 0);
             Node("Reshape", "next_log_probs_bkv", new[] { "next_log_probs", "shape_bkv" });
             Node("Unsqueeze", "unfinished_bk1", new[] { "input_unfinished_sents", "axis_2" });
