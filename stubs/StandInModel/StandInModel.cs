@@ -164,8 +164,7 @@ namespace StandInModel
             onlyEndOfLine[BlingFireTokenizer.EndOfLineTokenId] = 0;
             Floats("bigram", new long[] { vocabSize, vocabSize }, logProbs);
             Floats("only_end_of_line", new long[] { vocabSize }, onlyEndOfLine);
-            Int64s("vocab_size", Array.Empty<long>(), vocabSize);
-            Int64s("vocab_size_1d", new long[] { 1 }, vocabSize);
+            Int64s("vocab_size", new long[] { 1 }, vocabSize);
             Int64s("zero", Array.Empty<long>(), 0);
             Int64s("one", Array.Empty<long>(), 1);
             Int64s("last", Array.Empty<long>(), -1);
@@ -179,7 +178,7 @@ namespace StandInModel
 
             // Scores of every candidate, [b, k * V].
             Node("Shape", "shape_bk", new[] { "input_log_probs" });
-            Node("Concat", "shape_bkv", new[] { "shape_bk", "vocab_size_1d" }, 0);
+            Node("Concat", "shape_bkv", new[] { "shape_bk", "vocab_size" }, 0);
             // An empty context reads as the start of a line: each row gets a leading end-of-line token.
             Node("Pad", "padded_ids", new[] { "input_ids", "pad_one_left", "end_of_line" });
             Node("Gather", "last_ids", new[] { "padded_ids", "last" }, 1);
