@@ -26,5 +26,24 @@ namespace ModelInferenceLib.Tests
             Assert.False(File.Exists(Path.Combine(folder, "model-evil.txt")));
             Assert.Empty(Directory.GetFileSystemEntries(output));
         }
+
+        [Fact]
+        public void FoldersInTheArchiveAreCreated()
+        {
+            var output = Directory.CreateTempSubdirectory().FullName;
+            using var stream = new MemoryStream();
+            using (var writer = new ZipArchive(stream, ZipArchiveMode.Create, true))
+            {
+                writer.CreateEntry("empty/");
+                using var entry = new StreamWriter(writer.CreateEntry("models/vocab.txt").Open());
+                entry.Write("a\t0");
+            }
+            using var archive = new ZipArchive(stream, ZipArchiveMode.Read);
+
+            archive.ExtractZipWithOverwrite(output);
+
+            Assert.True(Directory.Exists(Path.Combine(output, "empty")));
+            Assert.Equal("a\t0", File.ReadAllText(Path.Combine(output, "models", "vocab.txt")));
+        }
     }
 }

@@ -22,8 +22,14 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference.
             foreach (var entry in archive.Entries)
             {
                 var destinationPath = Path.GetFullPath(Path.Combine(outputPath, entry.FullName));
-                // Existing files are overwritten; the target folders must already exist, since
-                // ExtractToFile creates none.
+                // Existing files are overwritten. A folder entry (one with no file name) is
+                // created as a folder, and each file's folder is created before it is written.
+                if (string.IsNullOrEmpty(entry.Name))
+                {
+                    Directory.CreateDirectory(destinationPath);
+                    continue;
+                }
+                Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
                 entry.ExtractToFile(destinationPath, true);
             }
         }
