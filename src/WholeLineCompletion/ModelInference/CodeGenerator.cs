@@ -307,7 +307,10 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
                 var onnxInput = UpdateOnnxInputs(Enumerable.ToArray(batchIdTokenIds), attentionMasks, positionIds1d, pastLayers, beamSelectIdx, logProbs, unfinishedSents, Enumerable.ToArray(currentDecodedTokenIds), Enumerable.ToArray(pastLogProbs), contextLengths, batchSize, contextLength, maxContextLength, numberOfSequences, step);
                 preprocessingLatency += timer.Elapsed.TotalMilliseconds - startTime;
                 startTime = timer.Elapsed.TotalMilliseconds;
-                var onnxresults = Enumerable.ToArray(inferenceSession!.Run(onnxInput));
+                // The results hold native memory; everything read from them is copied, so they
+                // are released at the end of each step.
+                using var onnxRunResults = inferenceSession!.Run(onnxInput);
+                var onnxresults = Enumerable.ToArray(onnxRunResults);
 
                 // The model outputs are read by position: index 0 holds the next tokens,
                 // 1..n_layers hold the new past layers, and the following five hold the beam

@@ -9,7 +9,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
         /// The exception is written to the console and then rethrown, so callers still see the
         /// original failure with its stack.
         /// </summary>
-        public static IReadOnlyCollection<NamedOnnxValue> Run(this InferenceSession session, ONNXInputContainer container)
+        public static IDisposableReadOnlyCollection<DisposableNamedOnnxValue> Run(this InferenceSession session, ONNXInputContainer container)
         {
             try
             {
