@@ -38,6 +38,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
                     {
                         return;
                     }
+                    BlingFireUtils.FreeModel(modelHandle);
                     throw new FileNotFoundException("vocab.txt is not found! Please make sure that vocab.txt exists in model file.");
                 }
             }
@@ -95,12 +96,12 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
             int[] ids = new int[buff.Length];
             int idsLen = BlingFireUtils.TextToIds(modelHandle, buff, buff.Length, ids, ids.Length, 0);
 
-            // A negative length signals failure; in that case the full zero-filled buffer is
-            // returned unchanged.
-            if (idsLen >= 0)
+            // A negative length signals failure.
+            if (idsLen < 0)
             {
-                Array.Resize(ref ids, idsLen);
+                throw new InvalidOperationException("The tokenizer failed to encode the context.");
             }
+            Array.Resize(ref ids, idsLen);
 
             return ids;
         }

@@ -43,7 +43,11 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
             // Try to fix CPU bursting issue add this flag
             option.AddSessionConfigEntry("session.intra_op.allow_spinning", "0");
 
-            return new InferenceSession(modelFilePath, option);
+            // The session keeps its own copy of the options, so they are released once it is built.
+            using (option)
+            {
+                return new InferenceSession(modelFilePath, option);
+            }
         }
     }
 }
