@@ -1,7 +1,6 @@
 namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
 {
     using Microsoft.ML.OnnxRuntime;
-    using System.Collections.Generic;
 
     public static class ONNXSessionExtension
     {
