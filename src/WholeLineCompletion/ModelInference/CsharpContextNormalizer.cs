@@ -7,7 +7,6 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
     using Microsoft.CodeAnalysis.CSharp;
     using Newtonsoft.Json;
     using System;
-    using System.Reflection.Emit;
 
     public class CsharpContextNormalizer
     {

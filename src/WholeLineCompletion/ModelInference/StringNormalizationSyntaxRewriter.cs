@@ -4,7 +4,6 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
     using Microsoft.CodeAnalysis;
     using Microsoft.CodeAnalysis.CSharp;
     using System.Linq;
-    using System.Reflection.Emit;
 
     internal class StringNormalizationSyntaxRewriter : CSharpSyntaxRewriter
     {
