@@ -183,7 +183,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
             // Each layer starts with an empty past whose sequence dimension is 0, with shape [2,
             // batch, 8, 0, 64]. Enumerable.Repeat puts the same tensor object in every slot.
             var pastLayers = Enumerable.ToArray(Enumerable.Repeat(new DenseTensor<float>(new Memory<float>(new float[0]), new ReadOnlySpan<int>(new int[] { 2, batchSize, 8, 0, 64 })), n_layers));
-            return (tokenIds, positionIds, attentionMask, pastLayers, predsScore, logProbs, unfinishedSents, (pastLogProbs ));
+            return (tokenIds, positionIds, attentionMask, pastLayers, predsScore, logProbs, unfinishedSents, pastLogProbs);
         }
 
         /// <summary>
@@ -316,7 +316,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
                 // 1..n_layers hold the new past layers, and the following five hold the beam
                 // indices, cumulative log probabilities, unfinished flags, all step results and
                 // their scores. Changing the model's output order breaks these indices.
-                batchIdTokenIds = Enumerable.ToList((onnxresults[0].AsTensor<long>()).Reshape(new ReadOnlySpan<int>(new int[] { batchSize * beamSize, 1 })));
+                batchIdTokenIds = Enumerable.ToList(onnxresults[0].AsTensor<long>().Reshape(new ReadOnlySpan<int>(new int[] { batchSize * beamSize, 1 })));
                 beamSelectIdx = Enumerable.ToArray(onnxresults[n_layers + 1].AsTensor<long>());
                 positionIds1d = new long[batchSize * beamSize];
                 attentionMasks = new float[batchSize * beamSize][];
@@ -325,8 +325,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
                 currentDecodedTokenIds = Enumerable.ToList(onnxresults[n_layers + 4].AsTensor<long>());
                 pastLogProbs = Enumerable.ToList(onnxresults[n_layers + 5].AsTensor<float>());
                 
-                Tensor<float>[] localPastLayers = Enumerable.ToArray(Enumerable.Repeat(new DenseTensor<float>(0), n_layers));                
-                pastLayers = localPastLayers;
+                pastLayers = Enumerable.ToArray(Enumerable.Repeat(new DenseTensor<float>(0), n_layers));
                 for (int i = 1; i <= n_layers; i++)
                 {
                     // Cloned so the past layers are copied into tensors owned here and fed into
@@ -374,7 +373,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
                         // example, -1.2 at index 3 gives -1.2 / 4^0.999 ≈ -0.300, so exp ≈ 0.74.
                         // Beams at or below ConfidenceThreshold stay empty and are dropped from
                         // the response.
-                        if (Math.Exp(currentProbs[predictionIndex] / Math.Pow((predictionIndex + 1), length_penalty)) > ModelMetaData.ConfidenceThreshold)
+                        if (Math.Exp(currentProbs[predictionIndex] / Math.Pow(predictionIndex + 1, length_penalty)) > ModelMetaData.ConfidenceThreshold)
                         {
                             predictions[batchIdx][beamIdx] = Enumerable.ToList(currentPredsStringArr).GetRange(0, predictionIndex + 1);
                             subtokenScores[batchIdx][beamIdx] = currentProbs.GetRange(0, predictionIndex + 1);
@@ -433,7 +432,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
             for(int i = inputs.Length - 1; i >= 0; i--)
             {
                 // Only the last character of each decoded piece is checked.
-                if (Char.IsPunctuation(inputs[i].ToCharArray()[inputs[i].Length-1]))
+                if (Char.IsPunctuation(inputs[i][inputs[i].Length - 1]))
                 {
                     return i;
                 }
