@@ -617,7 +617,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
             {
                 // Warmup uses its own fixed config, independent of callers' configs. The sample
                 // request's empty extended context takes the context-only path.
-                Execute(SampleRequest, new CodeGenerationConfig() { OutputSeqLength = 10, EodToken = 1, BeamSize = 4, MaxSequenceLength = 256, MaxExtendedContextSequenceLength = 128}, cancellationToken);
+                Execute(SampleRequest, new CodeGenerationConfig() { OutputSeqLength = 10, EodToken = BlingFireTokenizer.EndOfLineTokenId, BeamSize = 4, MaxSequenceLength = 256, MaxExtendedContextSequenceLength = 128}, cancellationToken);
             }
         }
 
