@@ -174,7 +174,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
                 // 5 and a row length of 3 give 0,0,1,1,1.
                 attentionMask[batchIdx] = Enumerable.Repeat(0f, maxInputLength - length).Concat(Enumerable.Repeat(1f, length)).ToArray();
             });
-            var predsScore = Enumerable.ToArray(Enumerable.Repeat(0L, batchSize));
+            var beamSelectIdx = Enumerable.ToArray(Enumerable.Repeat(0L, batchSize));
             var logProbs = Enumerable.ToArray(Enumerable.Repeat(0f, batchSize));
             var unfinishedSents = Enumerable.ToArray(Enumerable.Repeat(true, batchSize));
 
@@ -183,7 +183,7 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
             // Each layer starts with an empty past whose sequence dimension is 0, with shape [2,
             // batch, 8, 0, 64]. Enumerable.Repeat puts the same tensor object in every slot.
             var pastLayers = Enumerable.ToArray(Enumerable.Repeat(new DenseTensor<float>(new Memory<float>(new float[0]), new ReadOnlySpan<int>(new int[] { 2, batchSize, 8, 0, 64 })), n_layers));
-            return (tokenIds, positionIds, attentionMask, pastLayers, predsScore, logProbs, unfinishedSents, pastLogProbs);
+            return (tokenIds, positionIds, attentionMask, pastLayers, beamSelectIdx, logProbs, unfinishedSents, pastLogProbs);
         }
 
         /// <summary>
@@ -462,10 +462,10 @@ namespace Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference
             var noOfReq = request.Contexts.Count;
             counters.inputBatchSizeCounter.Set(noOfReq);
             counters.overallQPSCounter.Increment(noOfReq);
-            var s = timer.Elapsed.TotalMilliseconds;
+            var startTime = timer.Elapsed.TotalMilliseconds;
             var (tokenIds, positionIds, attentionMasks, pastLayers, beamSelectIdx, logProbs, unfinishedSents, pastLogProbs) = Preprocess(request, config);
             cancellationToken.ThrowIfCancellationRequested();
-            var preprocessingLatency = timer.Elapsed.TotalMilliseconds - s;
+            var preprocessingLatency = timer.Elapsed.TotalMilliseconds - startTime;
             var sentenceResults = BeamAutoregressiveGeneration(timer, counters, tokenIds, positionIds, attentionMasks, pastLayers, beamSelectIdx, logProbs, unfinishedSents, Enumerable.ToList(pastLogProbs), config, DecodingLengthPenalty, cancellationToken, out var onnxLatency, out var postprocessingLatency);
 
             if (CheckBoolDebugConfig(request.DebugConfig, LatencyLogDebugInput))
