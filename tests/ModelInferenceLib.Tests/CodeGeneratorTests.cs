@@ -3,6 +3,7 @@ namespace ModelInferenceLib.Tests
     using System;
     using System.Linq;
     using System.Threading;
+    using Microsoft.VisualStudio.IntelliCode.Api.WholeLineCompletion.Context;
     using Microsoft.VisualStudio.IntelliCode.WholeLineCompletion.ModelInference;
     using Xunit;
 
@@ -54,7 +55,7 @@ namespace ModelInferenceLib.Tests
             var error = Assert.Throws<AggregateException>(() => generator.Execute(StandInArchive.Request("x", ExtendedContext), StandInArchive.Config(256, 600), CancellationToken.None));
 
             Assert.IsType<IndexOutOfRangeException>(Assert.Single(error.InnerExceptions));
-            Assert.Equal(1, systemContext.Counters.Single(c => c.CounterName == "ModelError").Value);
+            Assert.Equal(1, systemContext.Counters.Single(c => c.CounterName == CounterNames.model_error_name).Value);
         }
 
         [Fact]
